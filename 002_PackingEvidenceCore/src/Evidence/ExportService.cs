@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using PackingEvidence.Core.Compliance;
 using PackingEvidence.Core.Config;
 using PackingEvidence.Core.Index;
 using PackingEvidence.Core.Localization;
@@ -48,9 +47,9 @@ public sealed class ExportService
         var p = request.Package;
         var (from, to) = FootageTimeline.PackageRange(p, _config, _clock.UtcNow);
         var timeline = FootageTimeline.Build(_index, p.StationId, from, to);
-        // Only Complete and Partial segments can be cut. If none are left, the error says whether
+        // Only Complete and Recovered segments can be cut. If none are left, the error says whether
         // the footage expired or never existed.
-        var segments = timeline.Segments.Where(s => s.State is SegmentState.Complete or SegmentState.Partial).ToList();
+        var segments = timeline.Segments.Where(s => s.State is SegmentState.Complete or SegmentState.Recovered).ToList();
         if (segments.Count == 0)
         {
             throw new InvalidOperationException(L.T(timeline.IsExpired ? "export.expired" : "export.noFootage"));

@@ -20,7 +20,7 @@ public sealed record FootageTimeline(
 
     /// <summary>Étendue de la couverture disponible dans la fenêtre.</summary>
     public TimeSpan Covered => TimeSpan.FromTicks(Segments
-        .Where(s => s.State is SegmentState.Complete or SegmentState.Recording)
+        .Where(s => s.State is SegmentState.Complete or SegmentState.Recovered)
         .Sum(s => (Min(s.EndUtc, ToUtc) - Max(s.StartUtc, FromUtc)).Ticks));
 
     public static FootageTimeline Build(EvidenceIndex index, string stationId, DateTimeOffset from, DateTimeOffset to)
@@ -28,7 +28,7 @@ public sealed record FootageTimeline(
         var all = index.GetSegments(stationId, from, to);
         // Ne retenir que les fichiers encore présents sur disque (la rétention peut avoir
         // supprimé un segment encore indexé).
-        var present = all.Where(s => s.State is SegmentState.Complete or SegmentState.Recording && File.Exists(s.Path)).ToList();
+        var present = all.Where(s => s.State is SegmentState.Complete or SegmentState.Recovered && File.Exists(s.Path)).ToList();
         // When the index lists segments but none is still on disk, keep them all, so IsExpired can
         // report expired footage. Gaps still come from present segments only, so the whole window
         // shows as a gap.

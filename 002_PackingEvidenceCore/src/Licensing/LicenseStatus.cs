@@ -6,10 +6,10 @@ namespace PackingEvidence.Core.Licensing;
 public sealed record LicenseStatus(LicenseState State, string PcId)
 {
     /// <summary>
-    /// Only Missing, Mismatch and Invalid count as locked. Expired, Clock and Damaged do not, even
-    /// though Short shows the locked text for them.
+    /// An expired trial or licence, a clock set back and a damaged release stamp stop use; these
+    /// are the states Short shows the locked text for.
     /// </summary>
-    public bool Locked => State is LicenseState.Missing or LicenseState.Mismatch or LicenseState.Invalid;
+    public bool Locked => State is LicenseState.Expired or LicenseState.Clock or LicenseState.Damaged;
 
     public DateTimeOffset? ExpiresAt { get; init; }
     public bool Forever { get; init; }

@@ -10,7 +10,7 @@ namespace PackingEvidence.Core.Maintenance;
 public static class ReportService
 {
     public static IReadOnlyList<StationDaySummary> Summarize(IEnumerable<PackageSession> packages) =>
-        packages.Where(p => p.State != PackageState.Cancelled)
+        packages.Where(p => p.State != PackageState.Undone)
             .GroupBy(p => p.StationId, StringComparer.Ordinal).OrderBy(g => g.Key, StringComparer.Ordinal)
             .Select(g =>
             {

@@ -6,6 +6,10 @@ public static class ReleaseVersion
     public static string Channel(string version) =>
         version.Contains("-dev.", StringComparison.Ordinal) ? "dev" : "stable";
 
+    /// <summary>The build metadata after '+', or null when the version has none.</summary>
+    public static string? Commit(string version) =>
+        version.IndexOf('+', StringComparison.Ordinal) is var plus and >= 0 ? version[(plus + 1)..] : null;
+
     public static bool IsNewer(string candidate, string current) =>
         Compare(candidate, current) > 0;
 
@@ -33,6 +37,8 @@ public static class ReleaseVersion
         // A leading "v" is ignored, so "v1.2" and "1.2" compare equal; parts that are not numbers
         // count as 0.
         var trimmed = version.Trim().TrimStart('v');
+        // Build metadata after '+' names a commit and takes no part in ordering.
+        if (Commit(trimmed) is not null) trimmed = trimmed[..trimmed.IndexOf('+', StringComparison.Ordinal)];
         long? development = null;
         var dash = trimmed.IndexOf('-', StringComparison.Ordinal);
         if (dash >= 0)

@@ -17,6 +17,10 @@ public sealed record UpdateManifest(
     [property: JsonPropertyName("sha256")] string Sha256,
     [property: JsonPropertyName("publishedAt")] string PublishedAt)
 {
+    /// <summary>The build metadata of Version; kept out of the JSON so signatures cover the same bytes.</summary>
+    [JsonIgnore]
+    public string? Commit => ReleaseVersion.Commit(Version);
+
     /// <summary>The exact bytes the ISSUER signs: a fixed domain tag
     /// followed by the manifest JSON, so a manifest signature can never
     /// be confused with another kind of signature.</summary>

@@ -107,7 +107,8 @@ public sealed class UpdateService : IDisposable
             UpdateManifest manifest;
             try
             {
-                manifest = UpdateManifest.Parse(json, _publicKey);
+                manifest = UpdateManifest.Verify(json, _publicKey)
+                    ?? throw new InvalidDataException("the manifest is malformed or its signature does not verify");
             }
             catch (Exception e) when (e is JsonException or FormatException or InvalidDataException or InvalidOperationException)
             {

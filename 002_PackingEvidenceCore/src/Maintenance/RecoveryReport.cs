@@ -1,0 +1,3 @@
+namespace PackingEvidence.Core.Maintenance;
+
+public sealed record RecoveryReport(int SegmentsRecovered, int PackagesInterrupted, int SegmentsMissing);

@@ -1,0 +1,3 @@
+namespace PackingEvidence.Core.Maintenance;
+
+public sealed record RetentionResult(int Deleted, int KeptForHolds, long BytesDeleted);

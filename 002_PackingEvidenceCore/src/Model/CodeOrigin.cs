@@ -1,0 +1,7 @@
+namespace PackingEvidence.Core.Model;
+
+public enum CodeOrigin
+{
+    Scanner,
+    Manual,
+}

@@ -1,0 +1,10 @@
+namespace PackingEvidence.Core.Model;
+
+public enum RecorderHealth
+{
+    Stopped,
+    Starting,
+    Recording,
+    Unhealthy,
+    Stopping,
+}

@@ -1,0 +1,9 @@
+namespace PackingEvidence.Core.Recording;
+
+// Shell until "Recording and export" lands.
+public static class FfmpegCommandBuilder
+{
+    public static bool IsHardwareEncoder(string encoder) => throw new NotImplementedException();
+    public static string EscapeDrawtextLiteral(string text) => throw new NotImplementedException();
+    public static string EscapeFilterPath(string path) => throw new NotImplementedException();
+}

@@ -1,0 +1,9 @@
+namespace PackingEvidence.Core.Stations;
+
+public enum MessageLevel
+{
+    Info,
+    Success,
+    Warning,
+    Error,
+}
