@@ -1,8 +1,11 @@
 namespace PackingEvidence.Core.Recording;
 
-// Shell until "Recording and export" lands.
+// Shell until "Recording and export" lands; IsAuto is real.
 public static class EncoderProbe
 {
-    public static bool IsAuto(string? encoder) => throw new NotImplementedException();
+    /// <summary>No pinned encoder: detection picks one.</summary>
+    public static bool IsAuto(string? encoder) =>
+        string.IsNullOrWhiteSpace(encoder) || encoder.Equals("auto", StringComparison.OrdinalIgnoreCase);
+
     public static Task<string> DetectAsync(string ffmpegPath, Action<string> log, IReadOnlyCollection<string> excluded) => throw new NotImplementedException();
 }
