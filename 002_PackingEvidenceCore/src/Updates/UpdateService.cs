@@ -117,6 +117,13 @@ public sealed class UpdateService : IDisposable
                 Error = e.Message;
                 return false;
             }
+            // The server names its latest release, which is this build once it is installed;
+            // staging that again would offer the running version as an update.
+            if (!ReleaseVersion.IsNewer(manifest.Version, CurrentVersion!))
+            {
+                Set(State == UpdateState.Ready ? UpdateState.Ready : UpdateState.Current);
+                return false;
+            }
 
             // Ready carries the exact same version and commit already, so that is the case where
             // there is nothing to do.
