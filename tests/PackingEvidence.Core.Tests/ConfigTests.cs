@@ -7,7 +7,8 @@ public sealed class ConfigTests
     [Fact]
     public void SettingsSaveAndLoadBack_AndAMissingFileGivesDefaults()
     {
-        var path = Path.Combine(Path.GetTempPath(), "pe-" + Guid.NewGuid().ToString("N"), "settings.json");
+        var folder = Path.Combine(Path.GetTempPath(), "pe-" + Guid.NewGuid().ToString("N"));
+        var path = Path.Combine(folder, "settings.json");
         var defaults = AppConfig.Load(path);
         Assert.Equal("ffmpeg", defaults.FfmpegPath);
         Assert.Empty(defaults.Stations);
@@ -26,5 +27,6 @@ public sealed class ConfigTests
         Assert.Equal(["dev#1"], station.InputDevices);
         Assert.Equal(Input.VirtualKey.F9, station.Hotkeys.Stop);
         Assert.Null(loaded.FindStation("S1"));
+        Directory.Delete(folder, true);
     }
 }
