@@ -103,13 +103,15 @@ public sealed class MaintenanceTests
         using (var copy = new EvidenceIndex(Directory.GetFiles(target, "evidence-*.db").Single()))
             Assert.Equal(2, copy.GetLiveSegments().Count);
         t.AddSegment(run, dir, 2, now.AddMinutes(-58));
+        // A copy cut short is copied again.
+        File.WriteAllBytes(Path.Combine(copies, "seg-00000.mp4"), [1]);
         var counts = new List<int>();
         foreach (var minutes in new[] { 1, 2 })
         {
             t.Time.UtcNow = now.AddMinutes(minutes);
             counts.Add(t.Host.Backup.RunNow().FilesCopied);
         }
-        Assert.Equal([3, 2], counts);
+        Assert.Equal([4, 2], counts);
         // The newest copy plus MaxBackups older ones.
         Assert.Equal(2, Directory.GetFiles(target, "evidence-*.db").Length);
         Assert.Equal(2, Directory.GetFiles(target, "settings-*.json").Length);
