@@ -166,13 +166,12 @@ public sealed class StationInputRouter
                 // dropped, so nothing reaches a bar code or a hotkey until the stop is confirmed
                 // or cancelled.
                 scan.Buffer.Clear();
-                return true;
             }
 
             // Manual entry mode (opened with the "manual" hotkey): the device behaves
             // like an ordinary keyboard - every key is typed, including digits that
             // would otherwise look like a bar code.
-            if (input.ManualEntry)
+            else if (input.ManualEntry)
             {
                 // Set for every key in manual mode, even ignored ones, so the UI redraws the
                 // manual buffer after each key.
@@ -212,11 +211,10 @@ public sealed class StationInputRouter
                 else if (key.Character is { } character && !char.IsControl(character) &&
                          input.ManualBuffer.Length < 64)
                     input.ManualBuffer.Append(character);
-                return true;
             }
 
             // A printable character is part of a scan, never a command.
-            if (key.Character is { } ch && !char.IsControl(ch))
+            else if (key.Character is { } ch && !char.IsControl(ch))
             {
                 // StartedUtc is the time of the first character and becomes the scan timestamp
                 // passed to HandleScan.
