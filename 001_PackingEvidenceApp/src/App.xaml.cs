@@ -95,7 +95,7 @@ public partial class App : Application
 
             // A pending update is installed before any station window or raw input exists. The
             // host is disposed first.
-            if (_host.Updates is { State: UpdateState.ReadyToInstall, ReadyFolder: { } readyFolder })
+            if (_host.Updates is { State: UpdateState.Ready, ReadyFolder: { } readyFolder })
             {
                 _host.Log($"Update: installing {_host.Updates.NewVersion} at start");
                 await _host.DisposeAsync();
@@ -300,7 +300,7 @@ public partial class App : Application
             return;
         }
         // Idle means every station is awaiting a side. Any busy station restarts the idle clock.
-        bool busy = _host.Stations.Any(c => c.State != StationState.AwaitingSide);
+        bool busy = _host.Stations.Any(c => c.State != StationState.Idle);
         if (busy)
         {
             _idleSinceUtc = null;
@@ -310,7 +310,7 @@ public partial class App : Application
 
         // With 30 s ticks, if idle is first seen at t = 0 s, the earliest install is on the t =
         // 120 s tick. Any other open window, such as a dialog, holds it back.
-        if (_host.Updates.State == UpdateState.ReadyToInstall &&
+        if (_host.Updates.State == UpdateState.Ready &&
             DateTime.UtcNow - _idleSinceUtc >= TimeSpan.FromMinutes(2) &&
             Application.Current.Windows.OfType<Window>().All(w => w is AdminWindow or StationWindow))
         {
@@ -322,7 +322,7 @@ public partial class App : Application
     {
         // Manual and automatic installs share this guard, so a second call during shutdown does
         // nothing.
-        if (_host?.Updates is not { State: UpdateState.ReadyToInstall } update || update.ReadyFolder is null
+        if (_host?.Updates is not { State: UpdateState.Ready } update || update.ReadyFolder is null
             || _shuttingDown)
         {
             return;

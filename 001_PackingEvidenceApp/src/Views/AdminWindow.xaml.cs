@@ -317,8 +317,8 @@ public partial class AdminWindow : Window
         // Preview files older than 12 hours are removed whenever a new preview is asked for.
         CleanOldPreviews(tmpDir);
         var tmp = Path.Combine(tmpDir,
-            $"{Guid.NewGuid():N}"[..6] + "-" + host.Export.DefaultFileName(p, ExportPreset.Preview));
-        var done = await RunExport(new ExportRequest(p, ExportPreset.Preview, tmp, false), L.T("search.preparing"));
+            $"{Guid.NewGuid():N}"[..6] + "-" + host.Export.DefaultFileName(p, ExportPreset.PreviewCopy));
+        var done = await RunExport(new ExportRequest(p, ExportPreset.PreviewCopy, tmp, false), L.T("search.preparing"));
         if (done is null) return;
         ExportStatus.Text = "";
         new PlayerWindow(done.VideoPath, p.Code + " - " + p.StationId, done.OutputStartUtc, done.Timeline.Gaps)
@@ -347,7 +347,7 @@ public partial class AdminWindow : Window
         return ExportAndReport(request);
     }
 
-    private async void ExportUpload_Click(object sender, RoutedEventArgs e) => await ExportTo(ExportPreset.Upload, false);
+    private async void ExportUpload_Click(object sender, RoutedEventArgs e) => await ExportTo(ExportPreset.Marketplace, false);
     private async void ExportFull_Click(object sender, RoutedEventArgs e) => await ExportTo(ExportPreset.Full, false);
     private async void ExportPack_Click(object sender, RoutedEventArgs e) => await ExportTo(ExportPreset.Full, true);
 
@@ -764,7 +764,7 @@ public partial class AdminWindow : Window
             if (!tl.HasFootage) return L.T("status.noFootage");
             var text = p.State switch
             {
-                PackageState.Recording => L.T("status.recording"),
+                PackageState.Active => L.T("status.recording"),
                 PackageState.Interrupted => L.T("status.interrupted"),
                 _ => L.T(tl.Segments.Any(x => x.State == SegmentState.Missing) ? "status.partial" : "status.complete"),
             };
