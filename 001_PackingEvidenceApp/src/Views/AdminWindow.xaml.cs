@@ -138,9 +138,9 @@ public partial class AdminWindow : Window
     private async void Update_Click(object sender, RoutedEventArgs e)
     {
         if (host.Updates.State != UpdateState.Ready || InstallUpdate is null) return;
-        // Any station not Idle counts as busy. This switches the prompt to a warning, and No is
+        // Any station not Stopped counts as busy. This switches the prompt to a warning, and No is
         // the default answer either way.
-        bool busyNow = host.Stations.Any(c => c.State != StationState.Idle);
+        bool busyNow = host.Stations.Any(c => c.State != StationState.Stopped);
         if (MessageBox.Show(this, L.T(busyNow ? "update.confirmRecording" : "update.confirm", host.Updates.NewVersion),
                 L.T("update.title"), MessageBoxButton.YesNo, busyNow ? MessageBoxImage.Warning : MessageBoxImage.Question,
                 MessageBoxResult.No) == MessageBoxResult.Yes)
@@ -317,8 +317,8 @@ public partial class AdminWindow : Window
         // Preview files older than 12 hours are removed whenever a new preview is asked for.
         CleanOldPreviews(tmpDir);
         var tmp = Path.Combine(tmpDir,
-            $"{Guid.NewGuid():N}"[..6] + "-" + host.Export.DefaultFileName(p, ExportPreset.Preview));
-        var done = await RunExport(new ExportRequest(p, ExportPreset.Preview, tmp, false), L.T("search.preparing"));
+            $"{Guid.NewGuid():N}"[..6] + "-" + host.Export.DefaultFileName(p, ExportPreset.PreviewCopy));
+        var done = await RunExport(new ExportRequest(p, ExportPreset.PreviewCopy, tmp, false), L.T("search.preparing"));
         if (done is null) return;
         ExportStatus.Text = "";
         new PlayerWindow(done.VideoPath, p.Code + " - " + p.StationId, done.OutputStartUtc, done.Timeline.Gaps)
@@ -347,7 +347,7 @@ public partial class AdminWindow : Window
         return ExportAndReport(request);
     }
 
-    private async void ExportUpload_Click(object sender, RoutedEventArgs e) => await ExportTo(ExportPreset.Upload, false);
+    private async void ExportUpload_Click(object sender, RoutedEventArgs e) => await ExportTo(ExportPreset.Marketplace, false);
     private async void ExportFull_Click(object sender, RoutedEventArgs e) => await ExportTo(ExportPreset.Full, false);
     private async void ExportPack_Click(object sender, RoutedEventArgs e) => await ExportTo(ExportPreset.Full, true);
 
@@ -721,8 +721,8 @@ public partial class AdminWindow : Window
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
     {
-        var running = host.Stations.Count(s => s.State != StationState.Idle);
-        // Closing is cancelled unless the user confirms while any station is not Idle.
+        var running = host.Stations.Count(s => s.State != StationState.Stopped);
+        // Closing is cancelled unless the user confirms while any station is not Stopped.
         if (running > 0 && MessageBox.Show(this, L.T("admin.closeConfirm", running),
                 L.T("admin.closeTitle"), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
             e.Cancel = true;
@@ -764,7 +764,7 @@ public partial class AdminWindow : Window
             if (!tl.HasFootage) return L.T("status.noFootage");
             var text = p.State switch
             {
-                PackageState.Recording => L.T("status.recording"),
+                PackageState.Active => L.T("status.recording"),
                 PackageState.Interrupted => L.T("status.interrupted"),
                 _ => L.T(tl.Segments.Any(x => x.State == SegmentState.Missing) ? "status.partial" : "status.complete"),
             };
