@@ -7,8 +7,8 @@ namespace PackingEvidence.App.Views;
 /// <summary>The licence status, this PC's ID to send for a code, and the place to enter the code.</summary>
 public partial class LicenseWindow : Window
 {
-    private readonly LicenseService _license;
-    private readonly bool _trialAvailable;
+    private readonly LicenseService license;
+    private readonly bool trialAvailable;
 
     /// <param name="trialAvailable">
     /// True when the window stands at start in place of the program, whose trial is over: a code
@@ -17,8 +17,8 @@ public partial class LicenseWindow : Window
     public LicenseWindow(LicenseService license, bool trialAvailable, Window? owner = null)
     {
         InitializeComponent();
-        _license = license;
-        _trialAvailable = trialAvailable;
+        this.license = license;
+        this.trialAvailable = trialAvailable;
         Owner = owner;
         if (owner is null)
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -37,11 +37,11 @@ public partial class LicenseWindow : Window
     {
         try
         {
-            var status = _license.Redeem(Code.Text);
+            var status = license.Redeem(Code.Text);
             ShowStatus(status);
             Code.Clear();
             Error.Text = "";
-            if (_trialAvailable && !status.Locked)
+            if (trialAvailable && !status.Locked)
                 DialogResult = true;
         }
         catch (LicenseException ex)

@@ -16,33 +16,33 @@ namespace PackingEvidence.App.Views;
 /// </summary>
 public partial class PlayerWindow : Window
 {
-    private readonly DateTimeOffset _outputStartUtc;
-    private readonly IReadOnlyList<FootageGap> _gaps;
-    private readonly DispatcherTimer _timer;
-    private bool _playing = true;
+    private readonly DateTimeOffset outputStartUtc;
+    private readonly IReadOnlyList<FootageGap> gaps;
+    private readonly DispatcherTimer timer;
+    private bool playing = true;
     // Set while the timer moves the slider, so only the user's moves seek.
-    private bool _following;
+    private bool following;
 
     public PlayerWindow(string videoPath, string title, DateTimeOffset outputStartUtc, IReadOnlyList<FootageGap> gaps)
     {
         InitializeComponent();
         Title = title;
-        _outputStartUtc = outputStartUtc;
-        _gaps = gaps;
+        this.outputStartUtc = outputStartUtc;
+        this.gaps = gaps;
         GapList.ItemsSource = gaps.Select(g =>
             L.T("detail.gap", g.StartUtc.ToLocalTime(), g.EndUtc.ToLocalTime(), g.Duration.TotalSeconds).Trim()).ToList();
         GapList.Visibility = gaps.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         GapNote.Text = L.T("export.gap");
-        _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background, (_, _) => ShowPosition(), Dispatcher);
+        timer = new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background, (_, _) => ShowPosition(), Dispatcher);
         Media.Source = new Uri(System.IO.Path.GetFullPath(videoPath));
         Loaded += (_, _) =>
         {
             Media.Play();
-            _timer.Start();
+            timer.Start();
         };
         Closed += (_, _) =>
         {
-            _timer.Stop();
+            timer.Stop();
             Media.Close();
         };
     }
@@ -50,12 +50,12 @@ public partial class PlayerWindow : Window
     private void ShowPosition()
     {
         var position = Media.Position;
-        _following = true;
+        following = true;
         Position.Value = position.TotalSeconds;
-        _following = false;
-        var at = _outputStartUtc + position;
+        following = false;
+        var at = outputStartUtc + position;
         Clock.Text = at.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        GapNote.Visibility = _gaps.Any(g => g.StartUtc <= at && at < g.EndUtc) ? Visibility.Visible : Visibility.Collapsed;
+        GapNote.Visibility = gaps.Any(g => g.StartUtc <= at && at < g.EndUtc) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void Media_MediaOpened(object sender, RoutedEventArgs e)
@@ -68,23 +68,23 @@ public partial class PlayerWindow : Window
     private void Media_MediaEnded(object sender, RoutedEventArgs e)
     {
         Media.Pause();
-        _playing = false;
+        playing = false;
         PlayButton.Content = "\u25B6";
     }
 
     private void Play_Click(object sender, RoutedEventArgs e)
     {
         // Play after the end starts again from the beginning.
-        if (!_playing && Media.NaturalDuration.HasTimeSpan && Media.Position >= Media.NaturalDuration.TimeSpan)
+        if (!playing && Media.NaturalDuration.HasTimeSpan && Media.Position >= Media.NaturalDuration.TimeSpan)
             Media.Position = TimeSpan.Zero;
-        _playing = !_playing;
-        if (_playing) Media.Play(); else Media.Pause();
-        PlayButton.Content = _playing ? "\u23F8" : "\u25B6";
+        playing = !playing;
+        if (playing) Media.Play(); else Media.Pause();
+        PlayButton.Content = playing ? "\u23F8" : "\u25B6";
     }
 
     private void Position_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
-        if (!_following)
+        if (!following)
             Media.Position = TimeSpan.FromSeconds(e.NewValue);
     }
 
@@ -92,7 +92,7 @@ public partial class PlayerWindow : Window
     {
         // A gap that began before the preview's first frame is shown from that frame.
         if (GapList.SelectedIndex >= 0)
-            Media.Position = TimeSpan.FromTicks(Math.Max(0, (_gaps[GapList.SelectedIndex].StartUtc - _outputStartUtc).Ticks));
+            Media.Position = TimeSpan.FromTicks(Math.Max(0, (gaps[GapList.SelectedIndex].StartUtc - outputStartUtc).Ticks));
         ShowPosition();
     }
 
@@ -105,10 +105,10 @@ public partial class PlayerWindow : Window
         if (!Media.NaturalDuration.HasTimeSpan || Media.NaturalDuration.TimeSpan <= TimeSpan.Zero)
             return;
         var length = Media.NaturalDuration.TimeSpan.TotalSeconds;
-        foreach (var gap in _gaps)
+        foreach (var gap in gaps)
         {
-            var from = Math.Clamp((gap.StartUtc - _outputStartUtc).TotalSeconds / length, 0, 1);
-            var to = Math.Clamp((gap.EndUtc - _outputStartUtc).TotalSeconds / length, 0, 1);
+            var from = Math.Clamp((gap.StartUtc - outputStartUtc).TotalSeconds / length, 0, 1);
+            var to = Math.Clamp((gap.EndUtc - outputStartUtc).TotalSeconds / length, 0, 1);
             var mark = new Rectangle
             {
                 Width = Math.Max(2, (to - from) * GapMarks.ActualWidth),
