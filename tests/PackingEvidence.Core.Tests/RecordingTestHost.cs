@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using PackingEvidence.Core.Config;
+using PackingEvidence.Core.Model;
 using PackingEvidence.Core.Recording;
 
 namespace PackingEvidence.Core.Tests;
@@ -11,11 +12,11 @@ internal sealed class RecordingTestHost : IAsyncDisposable
     public const string Id = "S1";
     readonly string _folder = Path.Combine(Path.GetTempPath(), "pe-rec-" + Guid.NewGuid().ToString("N"));
 
-    public RecordingTestHost()
+    public RecordingTestHost(ISystemClock? clock = null)
     {
         // Two-second segments let a few seconds of recording close several.
         FfmpegRecorder.SegmentLength = TimeSpan.FromSeconds(2);
-        Host = new AppHost(Path.Combine(_folder, "settings.json"));
+        Host = new AppHost(Path.Combine(_folder, "settings.json"), clock);
         Host.Config.Stations.Add(new StationConfig { Id = Id, CameraName = "test:demo", Width = 320, Height = 240, FrameRate = 10, BitrateKbps = 400 });
         Host.Config.Export.FontFile = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
         Host.Config.Export.MarketplaceHeight = 180;
@@ -43,6 +44,10 @@ internal sealed class RecordingTestHost : IAsyncDisposable
         }
     }
 
+    /// <summary>The ffmpeg recording into the run folder, found as a user would in a process list (Linux).</summary>
+    public static Process FfmpegOf(string runDirectory) =>
+        Process.GetProcessesByName("ffmpeg").Single(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(runDirectory));
+
     /// <summary>The duration and picture height ffprobe reads from a file.</summary>
     public static (double Seconds, int Height) Probe(string path)
     {
@@ -53,6 +58,11 @@ internal sealed class RecordingTestHost : IAsyncDisposable
         p.WaitForExit();
         Assert.Equal(0, p.ExitCode);
         return (double.Parse(lines[1], CultureInfo.InvariantCulture), int.Parse(lines[0], CultureInfo.InvariantCulture));
+    }
+
+    public sealed class ManualClock(DateTimeOffset now) : ISystemClock
+    {
+        public DateTimeOffset UtcNow { get; set; } = now;
     }
 
     public async ValueTask DisposeAsync()

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using PackingEvidence.Core.Evidence;
+using PackingEvidence.Core.Localization;
 using PackingEvidence.Core.Model;
 using PackingEvidence.Core.Recording;
 using static PackingEvidence.Core.Tests.RecordingTestHost;
@@ -83,9 +84,7 @@ public sealed class RecordingTests
         await WaitFor(() => t.Host.Index.GetSegments(Id, Ever, Never).Count >= 1, "a segment");
         var first = Assert.Single(t.Host.Index.GetAllRuns());
 
-        // Killed as a user would from the task manager: the ffmpeg recording into this run's folder.
-        foreach (var p in Process.GetProcessesByName("ffmpeg"))
-            if (File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(first.Directory)) p.Kill();
+        FfmpegOf(first.Directory).Kill();
         await WaitFor(() => recorder.Health == RecorderHealth.Unhealthy, "the failure to show");
         await WaitFor(() => t.Host.Index.GetAllRuns() is [_, var second] && t.Host.Index.GetSegmentsForRun(second.Id).Count > 0, "a segment of a new run");
 
@@ -94,6 +93,31 @@ public sealed class RecordingTests
         Assert.NotEqual(runs[0].Directory, runs[1].Directory);
         Assert.True(runs[1].StartedUtc - runs[0].EndedUtc >= TimeSpan.FromSeconds(1.9), "restarted before the backoff");
         Assert.NotNull(recorder.LastError);
+        await WaitFor(() => recorder.Health == RecorderHealth.Recording, "recording again");
+    }
+
+    [Fact]
+    public async Task AStalledRunIsStoppedKilledAfterTheGraceAndRestarted()
+    {
+        var clock = new ManualClock(DateTimeOffset.UtcNow);
+        await using var t = new RecordingTestHost(clock);
+        var logs = new List<string>();
+        t.Host.Logged += line => { lock (logs) logs.Add(line); };
+        var recorder = await t.StartHostAsync();
+        await recorder.StartAsync();
+        await WaitFor(() => recorder.Health == RecorderHealth.Recording, "recording");
+
+        // A frozen ffmpeg sends no frames and ignores the q of a stop.
+        var first = Assert.Single(t.Host.Index.GetAllRuns());
+        Process.Start("kill", ["-STOP", FfmpegOf(first.Directory).Id.ToString()])!.WaitForExit();
+        clock.UtcNow += TimeSpan.FromSeconds(11);
+        await WaitFor(() => recorder.Health == RecorderHealth.Unhealthy, "the stall to show");
+        Assert.Equal(L.En("recerr.stale", 10), recorder.LastError);
+        clock.UtcNow += TimeSpan.FromSeconds(13);
+        await WaitFor(() => t.Host.Index.GetAllRuns().Count == 2, "a new run");
+
+        lock (logs) Assert.Contains(logs, l => l.Contains("has not stopped 12 s after being asked"));
+        Assert.Equal("stopped", t.Host.Index.GetAllRuns()[0].EndReason);
         await WaitFor(() => recorder.Health == RecorderHealth.Recording, "recording again");
     }
 

@@ -23,9 +23,9 @@ public sealed partial class StationRecorder
             {
                 run = _current;
                 bool alive = run is { HasExited: false };
-                // A stop counts from the first tick that sees it: the operator's stop and the
-                // watchdog's own alike.
-                if (alive && (!_wantRunning || _deadSinceUtc is not null)) _stopRequestedUtc ??= now;
+                // An operator's stop counts from the first tick that sees it; the watchdog's own
+                // from when it asks.
+                if (alive && !_wantRunning) _stopRequestedUtc ??= now;
                 kill = alive && now - _stopRequestedUtc > StopGrace;
                 // A new run waits until the old ffmpeg is gone, since a camera opens in one process
                 // at a time.
@@ -39,7 +39,7 @@ public sealed partial class StationRecorder
                     }
                     else if (now - run.LastFrameUtc > StaleAfter) problem = L.En("recerr.stale", (int)StaleAfter.TotalSeconds);
                     else healthy = true;
-                    if (problem is not null) _deadSinceUtc = now;
+                    if (problem is not null) _deadSinceUtc = _stopRequestedUtc = now;
                     // A run that has saved footage proves the station works again, so the next
                     // failure backs off from the start.
                     if (healthy && SavedThroughUtc > _runStartedUtc) _consecutiveFailures = 0;
