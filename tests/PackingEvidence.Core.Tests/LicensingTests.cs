@@ -12,9 +12,8 @@ public sealed class LicensingTests : IDisposable
     readonly string _dir = Path.Combine(Path.GetTempPath(), "pe-" + Guid.NewGuid().ToString("N"));
     readonly TestKeys _keys = new();
     readonly byte[] _pc = RandomNumberGenerator.GetBytes(LicenseCode.PcIdBytes);
-    readonly Clock _clock = new() { UtcNow = T0 };
+    readonly TestClock _clock = new(T0);
 
-    sealed class Clock : ISystemClock { public DateTimeOffset UtcNow { get; set; } }
 
     ReleaseLicense Release() =>
         ReleaseLicense.Create(_keys.Secret, new BuildStamp("b1", T0.AddDays(-10).ToUnixTimeSeconds(), 14, "1.0.0"));

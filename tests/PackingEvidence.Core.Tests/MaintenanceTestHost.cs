@@ -6,18 +6,13 @@ namespace PackingEvidence.Core.Tests;
 /// <summary>An AppHost on a temporary folder with a clock the test moves by hand.</summary>
 internal sealed class MaintenanceTestHost : IAsyncDisposable
 {
-    public sealed class Clock(DateTimeOffset now) : ISystemClock
-    {
-        public DateTimeOffset UtcNow { get; set; } = now;
-    }
-
     public string Root { get; } = Directory.CreateTempSubdirectory("pe-maint-").FullName;
-    public Clock Time { get; }
+    public TestClock Time { get; }
     public AppHost Host { get; private set; }
 
     public MaintenanceTestHost(DateTimeOffset now)
     {
-        Time = new Clock(now);
+        Time = new TestClock(now);
         Host = new AppHost(Path.Combine(Root, "settings.json"), Time);
     }
 

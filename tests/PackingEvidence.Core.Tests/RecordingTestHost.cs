@@ -60,11 +60,6 @@ internal sealed class RecordingTestHost : IAsyncDisposable
         return (double.Parse(lines[1], CultureInfo.InvariantCulture), int.Parse(lines[0], CultureInfo.InvariantCulture));
     }
 
-    public sealed class ManualClock(DateTimeOffset now) : ISystemClock
-    {
-        public DateTimeOffset UtcNow { get; set; } = now;
-    }
-
     public async ValueTask DisposeAsync()
     {
         await Host.DisposeAsync();

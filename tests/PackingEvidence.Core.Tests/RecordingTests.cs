@@ -99,7 +99,7 @@ public sealed class RecordingTests
     [Fact]
     public async Task AStalledRunIsStoppedKilledAfterTheGraceAndRestarted()
     {
-        var clock = new ManualClock(DateTimeOffset.UtcNow);
+        var clock = new TestClock(DateTimeOffset.UtcNow);
         await using var t = new RecordingTestHost(clock);
         var logs = new List<string>();
         t.Host.Logged += line => { lock (logs) logs.Add(line); };

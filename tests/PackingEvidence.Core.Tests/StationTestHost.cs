@@ -5,11 +5,6 @@ using PackingEvidence.Core.Stations;
 
 namespace PackingEvidence.Core.Tests;
 
-public sealed class FakeClock : ISystemClock
-{
-    public DateTimeOffset UtcNow { get; set; } = new(2026, 3, 2, 9, 0, 0, TimeSpan.Zero);
-}
-
 /// <summary>
 /// A whole AppHost in its own temp folder, its stations (device "dev-&lt;id&gt;") fed keys the
 /// way a scanner sends them. FfmpegPath names no program, so no station can ever record.
@@ -32,7 +27,7 @@ public sealed class StationTestHost : IAsyncDisposable
         };
     }
 
-    public FakeClock Clock { get; } = new();
+    public TestClock Clock { get; } = new(new(2026, 3, 2, 9, 0, 0, TimeSpan.Zero));
     public AppHost Host { get; }
     public string SettingsPath => Path.Combine(_dir, "settings.json");
     public List<(string Station, OperatorMessage Message)> Messages { get; } = [];
