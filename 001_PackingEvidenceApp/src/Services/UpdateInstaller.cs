@@ -72,7 +72,7 @@ public static class UpdateInstaller
     {
         for (var dir = new DirectoryInfo(staged); dir is not null; dir = dir.Parent)
         {
-            if (File.Exists(Path.Combine(dir.FullName, "ready.json")))
+            if (File.Exists(Path.Combine(dir.FullName, UpdateService.ReadyMarker)))
                 return dir.FullName;
         }
         return staged;

@@ -122,7 +122,7 @@ public sealed class FfmpegRecorder
     {
         try
         {
-            await ReadPreviewAsync(process.StandardOutput.BaseStream);
+            await ReadJpegFramesAsync(process.StandardOutput.BaseStream, OnFrame);
         }
         catch (Exception ex)
         {
@@ -150,11 +150,11 @@ public sealed class FfmpegRecorder
     }
 
     /// <summary>
-    /// Splits the mjpeg stream into JPEG images. ffmpeg writes them back to back, each starting with
-    /// its SOI marker right after the previous EOI (FF D9), and the encoder stuffs every FF inside
-    /// the image data, so an EOI ends exactly one image.
+    /// Splits ffmpeg's mjpeg image2pipe output into JPEG images. ffmpeg writes them back to back,
+    /// each starting with its SOI marker right after the previous EOI (FF D9), and the encoder
+    /// stuffs every FF inside the image data, so an EOI ends exactly one image.
     /// </summary>
-    async Task ReadPreviewAsync(Stream stdout)
+    public static async Task ReadJpegFramesAsync(Stream stdout, Action<byte[]> onFrame)
     {
         var frame = new MemoryStream();
         var buffer = new byte[64 * 1024];
@@ -168,7 +168,7 @@ public sealed class FfmpegRecorder
                 if (buffer[i] != 0xD9 || (i > 0 ? buffer[i - 1] : last) != 0xFF) continue;
                 frame.Write(buffer, start, i + 1 - start);
                 start = i + 1;
-                OnFrame(frame.ToArray());
+                onFrame(frame.ToArray());
                 frame.SetLength(0);
             }
             frame.Write(buffer, start, n - start);

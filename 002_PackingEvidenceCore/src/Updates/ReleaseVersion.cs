@@ -38,7 +38,8 @@ public static class ReleaseVersion
         // count as 0.
         var trimmed = version.Trim().TrimStart('v');
         // Build metadata after '+' names a commit and takes no part in ordering.
-        if (Commit(trimmed) is not null) trimmed = trimmed[..trimmed.IndexOf('+', StringComparison.Ordinal)];
+        var plus = trimmed.IndexOf('+', StringComparison.Ordinal);
+        if (plus >= 0) trimmed = trimmed[..plus];
         long? development = null;
         var dash = trimmed.IndexOf('-', StringComparison.Ordinal);
         if (dash >= 0)

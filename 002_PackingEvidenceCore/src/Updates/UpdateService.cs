@@ -15,7 +15,7 @@ public sealed class UpdateService : IDisposable
     public static readonly Uri DefaultServer = new("https://packing.example/");
 
     public const string ExeName = "PackingEvidence.exe";
-    private const string ReadyMarker = "ready.json";
+    public const string ReadyMarker = "ready.json";
     public const string FailedMarker = "failed.txt";
 
     private static readonly TimeSpan FirstCheck = TimeSpan.FromSeconds(30);
