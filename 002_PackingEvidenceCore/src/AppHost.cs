@@ -121,6 +121,10 @@ public sealed class AppHost : IAsyncDisposable
         // Checked before copying, so a refused edit leaves the live configuration untouched.
         if (_controllers.Any(c => c.State != Model.StationState.Stopped))
             throw new InvalidOperationException(L.T("setup.stopFirst"));
+        // The setup screen never edits DesiredRecording and its copy may be stale, so each
+        // station keeps its live value.
+        foreach (var s in edited.Stations)
+            s.DesiredRecording = Config.Stations.FirstOrDefault(l => l.Id == s.Id)?.DesiredRecording ?? s.DesiredRecording;
         // Copies every read-write property onto the existing instance rather than swapping it,
         // because services built in the constructor keep a reference to this same object.
         foreach (var prop in typeof(AppConfig).GetProperties()

@@ -68,7 +68,7 @@ public sealed class ExportTests
     }
 
     [Fact]
-    public async Task APackageWithoutFootageOrWithExpiredFootageGetsItsMessage()
+    public async Task APackageWithoutFootage_WithMissingFiles_OrWithExpiredFootageGetsItsMessage()
     {
         await using var t = new RecordingTestHost();
         var index = t.Host.Index;
@@ -81,8 +81,16 @@ public sealed class ExportTests
         Assert.Equal(L.T("export.noFootage"), none.Message);
 
         var run = index.CreateRun(Id, T0, Path.Combine(t.Host.Config.RecordingRoot, Id, "run-old"));
-        index.UpsertSegment(run, Id, 0, Path.Combine(t.Host.Config.RecordingRoot, Id, "run-old", "seg-00000.mp4"),
-            T0, T0.AddSeconds(30), 1000, null, SegmentState.Expired);
+        var path = Path.Combine(t.Host.Config.RecordingRoot, Id, "run-old", "seg-00000.mp4");
+        // A segment whose file was deleted is found Missing at the start: no footage, and not expired.
+        index.UpsertSegment(run, Id, 0, path, T0, T0.AddSeconds(30), 1000, null, SegmentState.Complete);
+        await t.StartHostAsync();
+        Assert.Equal(1, t.Host.LastRecovery!.SegmentsMissing);
+        Assert.False(FootageTimeline.Build(index, Id, T0, T0.AddSeconds(20)).HasFootage);
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => t.Host.Export.ExportAsync(request));
+        Assert.Equal(L.T("export.noFootage"), missing.Message);
+
+        index.UpsertSegment(run, Id, 0, path, T0, T0.AddSeconds(30), 1000, null, SegmentState.Expired);
         var expired = await Assert.ThrowsAsync<InvalidOperationException>(() => t.Host.Export.ExportAsync(request));
         Assert.Equal(L.T("export.expired"), expired.Message);
     }

@@ -111,14 +111,16 @@ public sealed class RecordingTests
         var first = Assert.Single(t.Host.Index.GetAllRuns());
         Process.Start("kill", ["-STOP", FfmpegOf(first.Directory).Id.ToString()])!.WaitForExit();
         clock.UtcNow += TimeSpan.FromSeconds(11);
-        await WaitFor(() => recorder.Health == RecorderHealth.Unhealthy, "the stall to show");
+        // The clock moves on while a wait polls, so whatever the watchdog has scheduled comes due.
+        Func<bool> Moving(Func<bool> condition) => () => { clock.UtcNow += TimeSpan.FromMilliseconds(200); return condition(); };
+        await WaitFor(Moving(() => recorder.Health == RecorderHealth.Unhealthy), "the stall to show");
         Assert.Equal(L.En("recerr.stale", 10), recorder.LastError);
         clock.UtcNow += TimeSpan.FromSeconds(13);
         await WaitFor(() => t.Host.Index.GetAllRuns().Count == 2, "a new run");
 
         lock (logs) Assert.Contains(logs, l => l.Contains("has not stopped 12 s after being asked"));
         Assert.Equal("stopped", t.Host.Index.GetAllRuns()[0].EndReason);
-        await WaitFor(() => recorder.Health == RecorderHealth.Recording, "recording again");
+        await WaitFor(Moving(() => recorder.Health == RecorderHealth.Recording), "recording again");
     }
 
     [Theory]

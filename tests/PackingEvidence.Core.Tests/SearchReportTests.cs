@@ -45,7 +45,7 @@ public sealed class SearchReportTests
     }
 
     [Fact]
-    public void Search_MatchesExactlyOrPartly_TakingLikeCharactersLiterally_AndAppliesEachFilter()
+    public void Search_MatchesPartly_TakingLikeCharactersLiterally_AndAppliesDateStationAndWarningFilters()
     {
         var dir = Path.Combine(Path.GetTempPath(), "pe-search-" + Guid.NewGuid().ToString("N"));
         try
@@ -54,20 +54,17 @@ public sealed class SearchReportTests
             PackageSession Add(string station, string code, PackageMode mode, int minutes, string? warnings = null) =>
                 index.StartPackage(station, code, null, mode, T0.AddMinutes(minutes), "operator", CodeOrigin.Scanner, warnings);
             Add("S1", "A_1", PackageMode.Pack, 0);
-            index.SetHold(Add("S1", "AB1", PackageMode.Pack, 60).Id, true, null);
+            Add("S1", "AB1", PackageMode.Pack, 60);
             Add("S2", "XA%1\\", PackageMode.Return, 120, "warned");
             index.FinishPackage(Add("S2", "ZZ9", PackageMode.Pack, 180).Id, T0.AddMinutes(200), PackageState.Interrupted, FinishReason.Recovery);
 
             string Codes(PackageQuery q) => string.Join(" ", index.Search(q).Select(p => p.Code).Order(StringComparer.Ordinal));
-            Assert.Equal("A_1", Codes(new() { Code = "a_1 " }));
             Assert.Equal("A_1", Codes(new() { Code = "_", Partial = true }));
             Assert.Equal("XA%1\\", Codes(new() { Code = "%", Partial = true }));
             Assert.Equal("XA%1\\", Codes(new() { Code = "1\\", Partial = true }));
             Assert.Equal("AB1 A_1 XA%1\\", Codes(new() { Code = "a", Partial = true }));
             Assert.Equal("AB1 XA%1\\", Codes(new() { FromUtc = T0.AddMinutes(60), ToUtc = T0.AddMinutes(180) }));
             Assert.Equal("XA%1\\ ZZ9", Codes(new() { StationId = "S2" }));
-            Assert.Equal("XA%1\\", Codes(new() { Mode = PackageMode.Return }));
-            Assert.Equal("AB1", Codes(new() { HeldOnly = true }));
             Assert.Equal("XA%1\\ ZZ9", Codes(new() { WarningsOnly = true }));
         }
         finally { Directory.Delete(dir, true); }

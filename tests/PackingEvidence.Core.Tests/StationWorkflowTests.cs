@@ -197,6 +197,8 @@ public sealed class StationWorkflowTests
         await t.Station("S1").RequestStopAsync(true, "admin");
         await t.Host.ApplyConfigAsync(edited);
         Assert.Equal("^Z", AppConfig.Load(t.SettingsPath).AcceptCodePattern);
+        // The clone was taken while recording; the stop since then is what is saved.
+        Assert.False(AppConfig.Load(t.SettingsPath).Stations[0].DesiredRecording);
         Assert.False(t.Host.Router.IsBound("dev-S1"));
         await t.Station("S1").StartAsync("admin");
         t.Scan("S1", "AB1001", device: "dev-new");

@@ -75,6 +75,16 @@ public sealed class UpdateTests : IDisposable
         Assert.NotEqual(UpdateState.Ready, restarted.State);
     }
 
+    [Fact]
+    public async Task AStagedBuild_StaysReady_AfterANewerDownloadFails()
+    {
+        using (var staged = Service(Manifest())) Assert.True(await staged.CheckNowAsync());
+        using var service = Service(Manifest("1.2.0") with { Sha256 = new string('0', 64) });
+        Assert.False(await service.CheckNowAsync());
+        Assert.Equal((UpdateState.Ready, "1.1.0"), (service.State, service.NewVersion));
+        Assert.True(File.Exists(Path.Combine(service.ReadyFolder!, UpdateService.ExeName)));
+    }
+
     [Theory]
     [InlineData(null)]
     [InlineData("1.0.0")]

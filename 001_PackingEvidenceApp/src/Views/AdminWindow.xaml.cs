@@ -138,9 +138,9 @@ public partial class AdminWindow : Window
     private async void Update_Click(object sender, RoutedEventArgs e)
     {
         if (host.Updates.State != UpdateState.Ready || InstallUpdate is null) return;
-        // Any station not Idle counts as busy. This switches the prompt to a warning, and No is
-        // the default answer either way.
-        bool busyNow = host.Stations.Any(c => c.State != StationState.Idle);
+        // Any station that is recording counts as busy. This switches the prompt to a warning, and
+        // No is the default answer either way.
+        bool busyNow = host.Stations.Any(c => c.State != StationState.Stopped);
         if (MessageBox.Show(this, L.T(busyNow ? "update.confirmRecording" : "update.confirm", host.Updates.NewVersion),
                 L.T("update.title"), MessageBoxButton.YesNo, busyNow ? MessageBoxImage.Warning : MessageBoxImage.Question,
                 MessageBoxResult.No) == MessageBoxResult.Yes)
@@ -721,8 +721,8 @@ public partial class AdminWindow : Window
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
     {
-        var running = host.Stations.Count(s => s.State != StationState.Idle);
-        // Closing is cancelled unless the user confirms while any station is not Idle.
+        var running = host.Stations.Count(s => s.State != StationState.Stopped);
+        // Closing is cancelled unless the user confirms while any station is recording.
         if (running > 0 && MessageBox.Show(this, L.T("admin.closeConfirm", running),
                 L.T("admin.closeTitle"), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
             e.Cancel = true;

@@ -1,8 +1,5 @@
 using System.Globalization;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 using PackingEvidence.Core.Evidence;
 using PackingEvidence.Core.Localization;
@@ -29,9 +26,6 @@ public partial class PlayerWindow : Window
         Title = title;
         this.outputStartUtc = outputStartUtc;
         this.gaps = gaps;
-        GapList.ItemsSource = gaps.Select(g =>
-            L.T("detail.gap", g.StartUtc.ToLocalTime(), g.EndUtc.ToLocalTime(), g.Duration.TotalSeconds).Trim()).ToList();
-        GapList.Visibility = gaps.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         GapNote.Text = L.T("export.gap");
         timer = new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background, (_, _) => ShowPosition(), Dispatcher);
         Media.Source = new Uri(System.IO.Path.GetFullPath(videoPath));
@@ -62,7 +56,6 @@ public partial class PlayerWindow : Window
     {
         if (Media.NaturalDuration.HasTimeSpan)
             Position.Maximum = Media.NaturalDuration.TimeSpan.TotalSeconds;
-        DrawGapMarks();
     }
 
     private void Media_MediaEnded(object sender, RoutedEventArgs e)
@@ -86,37 +79,5 @@ public partial class PlayerWindow : Window
     {
         if (!following)
             Media.Position = TimeSpan.FromSeconds(e.NewValue);
-    }
-
-    private void GapList_SelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        // A gap that began before the preview's first frame is shown from that frame.
-        if (GapList.SelectedIndex >= 0)
-            Media.Position = TimeSpan.FromTicks(Math.Max(0, (gaps[GapList.SelectedIndex].StartUtc - outputStartUtc).Ticks));
-        ShowPosition();
-    }
-
-    private void GapMarks_SizeChanged(object sender, SizeChangedEventArgs e) => DrawGapMarks();
-
-    /// <summary>Red marks under the slider where the footage has no recording.</summary>
-    private void DrawGapMarks()
-    {
-        GapMarks.Children.Clear();
-        if (!Media.NaturalDuration.HasTimeSpan || Media.NaturalDuration.TimeSpan <= TimeSpan.Zero)
-            return;
-        var length = Media.NaturalDuration.TimeSpan.TotalSeconds;
-        foreach (var gap in gaps)
-        {
-            var from = Math.Clamp((gap.StartUtc - outputStartUtc).TotalSeconds / length, 0, 1);
-            var to = Math.Clamp((gap.EndUtc - outputStartUtc).TotalSeconds / length, 0, 1);
-            var mark = new Rectangle
-            {
-                Width = Math.Max(2, (to - from) * GapMarks.ActualWidth),
-                Height = GapMarks.Height,
-                Fill = Brushes.Firebrick,
-            };
-            Canvas.SetLeft(mark, from * GapMarks.ActualWidth);
-            GapMarks.Children.Add(mark);
-        }
     }
 }

@@ -13,7 +13,7 @@ public sealed record FootageTimeline(
 {
     public static readonly TimeSpan GapTolerance = TimeSpan.FromSeconds(1.5);
 
-    public bool HasFootage => Segments.Count > 0;
+    public bool HasFootage => Segments.Any(s => s.State is SegmentState.Complete or SegmentState.Recovered);
 
     public bool IsExpired => Segments.Count > 0
         && Segments.All(s => s.State == SegmentState.Expired);

@@ -25,8 +25,9 @@ public sealed class RecoveryService
 
     /// <summary>
     /// With <paramref name="stationsRunning"/> false (at start, before any recorder exists) every
-    /// open run and Active package was left by a crash; while stations run they belong to live
-    /// recorders and controllers, so only the missing-file check is made.
+    /// open run was left by a crash, and every Active package by the program ending, by a crash or
+    /// a close, while it was open; while stations run they belong to live recorders and
+    /// controllers, so only the missing-file check is made.
     /// </summary>
     public RecoveryReport Run(bool stationsRunning)
     {
@@ -45,11 +46,11 @@ public sealed class RecoveryService
         {
             foreach (var p in _index.GetActivePackages())
             {
-                // The crash time is unknown; the station's last saved footage is the latest moment
-                // the package is known to have been packing, and never earlier than its start.
+                // When the program ended is unknown; the station's last saved footage is the latest
+                // moment the package is known to have been packing, and never earlier than its start.
                 var end = _index.GetLatestSegmentEnd(p.StationId) is { } last && last > p.StartUtc ? last : p.StartUtc;
                 _index.FinishPackage(p.Id, end, PackageState.Interrupted, FinishReason.Recovery);
-                _index.AddAudit(_clock.UtcNow, "system", "Recovery", p.StationId, p.Id, "interrupted by a crash");
+                _index.AddAudit(_clock.UtcNow, "system", "Recovery", p.StationId, p.Id, "the program ended while the package was open");
                 interrupted++;
             }
         }

@@ -8,7 +8,6 @@ public interface IStationRecorder
     RecorderHealth Health { get; }
     DateTimeOffset? SavedThroughUtc { get; }
     string? LastError { get; }
-    event Action<RecorderHealth>? HealthChanged;
     event Action<byte[]>? PreviewFrame;
     Task StartAsync();
     Task StopAsync();

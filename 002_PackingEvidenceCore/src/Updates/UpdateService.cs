@@ -149,7 +149,6 @@ public sealed class UpdateService : IDisposable
             {
                 _log("Update: the download failed: " + e);
                 Error = e.Message;
-                Set(UpdateState.Failed);
                 // A part-written file is worse than none: the next pass must start clean.
                 foreach (var part in Directory.GetFiles(_folder, "*.zip.part"))
                 {
@@ -175,8 +174,7 @@ public sealed class UpdateService : IDisposable
             File.AppendAllText(Path.Combine(_folder, FailedMarker), DateTimeOffset.UtcNow + " " + e.Message + Environment.NewLine);
             RemoveOthers(NewVersion);
             // An earlier staged build is still usable, so Ready is kept.
-            if (State != UpdateState.Ready)
-                Set(UpdateState.Failed);
+            Set(ReadyFolder != null ? UpdateState.Ready : UpdateState.Failed);
             return false;
         }
         finally
