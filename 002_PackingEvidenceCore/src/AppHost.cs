@@ -126,11 +126,17 @@ public sealed class AppHost : IAsyncDisposable
         foreach (var s in edited.Stations)
             s.DesiredRecording = Config.Stations.FirstOrDefault(l => l.Id == s.Id)?.DesiredRecording ?? s.DesiredRecording;
         // Copies every read-write property onto the existing instance rather than swapping it,
-        // because services built in the constructor keep a reference to this same object.
-        foreach (var prop in typeof(AppConfig).GetProperties()
-                     .Where(p => p.CanRead && p.CanWrite))
-            prop.SetValue(Config, prop.GetValue(edited));
-        await ApplyConfigAsync();
+        // because services built in the constructor keep a reference to this same object. The
+        // maintenance gate keeps a maintenance pass off the half-copied settings and stations.
+        await _maintenanceGate.WaitAsync();
+        try
+        {
+            foreach (var prop in typeof(AppConfig).GetProperties()
+                         .Where(p => p.CanRead && p.CanWrite))
+                prop.SetValue(Config, prop.GetValue(edited));
+            await ApplyConfigAsync();
+        }
+        finally { _maintenanceGate.Release(); }
     }
 
     /// <summary>Deep copy by round-trip through the canonical JSON, so a

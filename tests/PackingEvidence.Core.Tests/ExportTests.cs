@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Text.Json;
 using PackingEvidence.Core.Config;
@@ -65,6 +66,28 @@ public sealed class ExportTests
                     zip.Entries.Select(e => e.FullName));
             }
         }
+
+        // A cancelled export stops its ffmpeg: the output is never finished.
+        var longPath = Path.Combine(t.Host.Config.RecordingRoot, Id, "run-long", "seg-00000.mp4");
+        Directory.CreateDirectory(Path.GetDirectoryName(longPath)!);
+        // Half an hour of footage, looped from ten seconds so that it is made at once.
+        var shortPath = Path.ChangeExtension(longPath, ".short.mp4");
+        foreach (var make in new string[][] { ["-f", "lavfi", "-i", "color=s=320x240:r=10:d=10", "-c:v", "libx264", shortPath], ["-stream_loop", "179", "-i", shortPath, "-c", "copy", longPath] })
+        {
+            using var run = Process.Start("ffmpeg", ["-v", "error", .. make])!;
+            await run.WaitForExitAsync();
+        }
+        index.UpsertSegment(index.CreateRun(Id, T0, Path.GetDirectoryName(longPath)!), Id, 0, longPath, T0, T0.AddSeconds(1800), 1000, null, SegmentState.Complete);
+        var old = index.StartPackage(Id, "ORD-78", null, PackageMode.Pack, T0.AddSeconds(1), null, CodeOrigin.Scanner, null);
+        index.FinishPackage(old.Id, T0.AddSeconds(1799), PackageState.Finished, FinishReason.NextScan);
+        var cancelled = Path.Combine(folder, "cancelled.mp4");
+        using var cts = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => t.Host.Export.ExportAsync(
+            new ExportRequest(index.GetPackage(old.Id)!, ExportPreset.Full, cancelled, false), new Progress<double>(_ => cts.Cancel()), cts.Token));
+        await WaitFor(() => !Process.GetProcessesByName("ffmpeg").Any(f => File.ReadAllText($"/proc/{f.Id}/cmdline").Contains(cancelled)), "ffmpeg to end");
+        using var probe = Process.Start("ffprobe", ["-v", "error", cancelled]);
+        await probe.WaitForExitAsync();
+        Assert.NotEqual(0, probe.ExitCode);
     }
 
     [Fact]

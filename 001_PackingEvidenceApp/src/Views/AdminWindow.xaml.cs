@@ -225,8 +225,8 @@ public partial class AdminWindow : Window
 
     private void RunSearch()
     {
-        // The To date is inclusive: the query ends at the next local midnight. Both ends are
-        // converted to UTC using the local offset of each chosen day, so a DST change is handled
+        // The To date is inclusive: the query ends at the next local midnight. Each end is
+        // converted to UTC using the local offset of its own midnight, so a DST change is handled
         // per day.
         var query = new PackageQuery
         {
@@ -235,7 +235,7 @@ public partial class AdminWindow : Window
             FromUtc = SearchFrom.SelectedDate is { } from
                 ? new DateTimeOffset(from.Date, TimeZoneInfo.Local.GetUtcOffset(from.Date)).ToUniversalTime() : null,
             ToUtc = SearchTo.SelectedDate is { } to
-                ? new DateTimeOffset(to.Date.AddDays(1), TimeZoneInfo.Local.GetUtcOffset(to.Date)).ToUniversalTime() : null,
+                ? new DateTimeOffset(to.Date.AddDays(1), TimeZoneInfo.Local.GetUtcOffset(to.Date.AddDays(1))).ToUniversalTime() : null,
             StationId = SearchStation.SelectedIndex > 0 ? SearchStation.SelectedItem as string : null,
             Mode = SearchMode.SelectedIndex switch { 1 => PackageMode.Pack, 2 => PackageMode.Return, _ => null },
             HeldOnly = SearchHeld.IsChecked == true,
@@ -425,7 +425,9 @@ public partial class AdminWindow : Window
     {
         var day = (ReportDay.SelectedDate ?? DateTime.Today).Date;
         var localStart = new DateTimeOffset(day, TimeZoneInfo.Local.GetUtcOffset(day));
-        return (localStart.ToUniversalTime(), localStart.AddDays(1).ToUniversalTime());
+        // The next midnight takes its own offset, so a day on which the clocks change is 23 or 25 hours.
+        var localEnd = new DateTimeOffset(day.AddDays(1), TimeZoneInfo.Local.GetUtcOffset(day.AddDays(1)));
+        return (localStart.ToUniversalTime(), localEnd.ToUniversalTime());
     }
 
     private void ReportDay_Changed(object sender, SelectionChangedEventArgs e)

@@ -297,10 +297,10 @@ public sealed class ExportService
         try
         {
             // Passing a total of 0 turns progress off. Failures are only logged, and the zip is
-            // then built without the frame.
+            // then built without the frame; a cancel still ends the export.
             await RunFfmpegAsync(new[] { "-hide_banner", "-nostdin", "-y", "-ss", F(offset), "-i", seg.Path, "-frames:v", "1", "-q:v", "2", output }, 0, null, token);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _log("Snapshot failed: " + ex.Message);
         }
@@ -315,6 +315,8 @@ public sealed class ExportService
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var proc = Process.Start(psi) ?? throw new InvalidOperationException("Could not start FFmpeg");
         try { proc.PriorityClass = ProcessPriorityClass.BelowNormal; } catch (Exception) { }
+        // A cancelled export must not leave FFmpeg running on and finishing the file.
+        using var kill = token.Register(() => { try { proc.Kill(entireProcessTree: true); } catch (Exception) { } });
 
         var tail = new Queue<string>();
         // Stdout is drained at the same time so a full pipe cannot stall FFmpeg while stderr is

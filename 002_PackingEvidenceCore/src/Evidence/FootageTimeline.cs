@@ -21,7 +21,10 @@ public sealed record FootageTimeline(
     /// <summary>Étendue de la couverture disponible dans la fenêtre.</summary>
     public TimeSpan Covered => TimeSpan.FromTicks(Segments
         .Where(s => s.State is SegmentState.Complete or SegmentState.Recovered)
-        .Sum(s => (Min(s.EndUtc, ToUtc) - Max(s.StartUtc, FromUtc)).Ticks));
+        .OrderBy(s => s.StartUtc)
+        // Like the gap cursor, time already counted is not counted again when segments overlap.
+        .Aggregate((Cursor: FromUtc, Ticks: 0L), (a, s) => Min(s.EndUtc, ToUtc) > Max(s.StartUtc, a.Cursor)
+            ? (Min(s.EndUtc, ToUtc), a.Ticks + (Min(s.EndUtc, ToUtc) - Max(s.StartUtc, a.Cursor)).Ticks) : a).Ticks);
 
     public static FootageTimeline Build(EvidenceIndex index, string stationId, DateTimeOffset from, DateTimeOffset to)
     {

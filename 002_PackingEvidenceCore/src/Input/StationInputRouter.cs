@@ -96,10 +96,14 @@ public sealed class StationInputRouter
 
     public string GetManualBuffer(string stationId)
     {
+        // The buffer is written under the station's lock, so it is read under that lock too.
+        StationInput? input;
         using (_gate.EnterScope())
-            return _byStation.TryGetValue(stationId, out var input)
-                ? input.ManualBuffer.ToString()
-                : "";
+            _byStation.TryGetValue(stationId, out input);
+        if (input is null)
+            return "";
+        lock (input)
+            return input.ManualBuffer.ToString();
     }
 
     /// <summary>
@@ -243,11 +247,14 @@ public sealed class StationInputRouter
 
                 // The capture callback is read once and then cleared, so only one scan is
                 // captured. Typed text is not captured and falls through to command parsing or the
-                // typed-text warning.
-                var capture = CaptureNextScan;
+                // typed-text warning. Stations lock separately, so the read and the clear share
+                // the router lock and two stations cannot both take the callback.
+                Action<string>? capture;
+                using (_gate.EnterScope())
+                    if ((capture = CaptureNextScan) is not null && averageSpacing <= MaxScannerKeyGap)
+                        CaptureNextScan = null;
                 if (capture is not null && averageSpacing <= MaxScannerKeyGap)
                 {
-                    CaptureNextScan = null;
                     command = () => capture(text);
                 }
                 // @START/@STOP/@FINISH/@UNDO/@RETURN/@HOLD also work when

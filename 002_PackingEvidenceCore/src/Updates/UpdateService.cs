@@ -77,7 +77,7 @@ public sealed class UpdateService : IDisposable
             _ =>
             {
                 // The task is discarded, which is why CheckNowAsync catches everything but
-                // cancellation itself.
+                // its caller's own cancellation; an HTTP timeout counts as a failure.
                 _ = CheckNowAsync();
             },
             null,
@@ -145,7 +145,7 @@ public sealed class UpdateService : IDisposable
                 Changed?.Invoke();
                 return true;
             }
-            catch (Exception e) when (e is not OperationCanceledException)
+            catch (Exception e) when (e is not OperationCanceledException || !cancel.IsCancellationRequested)
             {
                 _log("Update: the download failed: " + e);
                 Error = e.Message;
@@ -165,7 +165,7 @@ public sealed class UpdateService : IDisposable
                 throw;
             }
         }
-        catch (Exception e) when (e is not OperationCanceledException)
+        catch (Exception e) when (e is not OperationCanceledException || !cancel.IsCancellationRequested)
         {
             _log("Update: " + e.Message);
             Error = e.Message;
