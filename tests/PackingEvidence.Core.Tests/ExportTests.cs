@@ -84,7 +84,7 @@ public sealed class ExportTests
         using var cts = new CancellationTokenSource();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => t.Host.Export.ExportAsync(
             new ExportRequest(index.GetPackage(old.Id)!, ExportPreset.Full, cancelled, false), new Progress<double>(_ => cts.Cancel()), cts.Token));
-        await WaitFor(() => !Process.GetProcessesByName("ffmpeg").Any(f => File.ReadAllText($"/proc/{f.Id}/cmdline").Contains(cancelled)), "ffmpeg to end");
+        await WaitFor(() => !FfmpegsNaming(cancelled).Any(), "ffmpeg to end");
         using var probe = Process.Start("ffprobe", ["-v", "error", cancelled]);
         await probe.WaitForExitAsync();
         Assert.NotEqual(0, probe.ExitCode);

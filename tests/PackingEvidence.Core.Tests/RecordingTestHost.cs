@@ -45,8 +45,15 @@ internal sealed class RecordingTestHost : IAsyncDisposable
     }
 
     /// <summary>The ffmpeg recording into the run folder, found as a user would in a process list (Linux).</summary>
-    public static Process FfmpegOf(string runDirectory) =>
-        Process.GetProcessesByName("ffmpeg").Single(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(runDirectory));
+    public static Process FfmpegOf(string runDirectory) => FfmpegsNaming(runDirectory).Single();
+
+    /// <summary>The ffmpeg processes whose command line names the path; one that ends while listed is left out.</summary>
+    public static IEnumerable<Process> FfmpegsNaming(string path) =>
+        Process.GetProcessesByName("ffmpeg").Where(p =>
+        {
+            try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(path); }
+            catch (IOException) { return false; }
+        });
 
     /// <summary>The duration and picture height ffprobe reads from a file.</summary>
     public static (double Seconds, int Height) Probe(string path)

@@ -249,11 +249,11 @@ public sealed class StationInputRouter
                 // captured. Typed text is not captured and falls through to command parsing or the
                 // typed-text warning. Stations lock separately, so the read and the clear share
                 // the router lock and two stations cannot both take the callback.
-                Action<string>? capture;
-                using (_gate.EnterScope())
-                    if ((capture = CaptureNextScan) is not null && averageSpacing <= MaxScannerKeyGap)
-                        CaptureNextScan = null;
-                if (capture is not null && averageSpacing <= MaxScannerKeyGap)
+                Action<string>? capture = null;
+                if (averageSpacing <= MaxScannerKeyGap)
+                    using (_gate.EnterScope())
+                        (capture, CaptureNextScan) = (CaptureNextScan, null);
+                if (capture is not null)
                 {
                     command = () => capture(text);
                 }
