@@ -88,6 +88,12 @@ public sealed class ExportTests
         using var probe = Process.Start("ffprobe", ["-v", "error", cancelled]);
         await probe.WaitForExitAsync();
         Assert.NotEqual(0, probe.ExitCode);
+
+        // A package that starts within a segment's last frame still gets its scan frame.
+        var late = index.StartPackage(Id, "ORD-79", null, PackageMode.Pack, T0.AddSeconds(1799.95), null, CodeOrigin.Scanner, null);
+        index.FinishPackage(late.Id, T0.AddSeconds(1800), PackageState.Finished, FinishReason.NextScan);
+        var lateResult = await t.Host.Export.ExportAsync(new ExportRequest(index.GetPackage(late.Id)!, ExportPreset.Marketplace, Path.Combine(folder, "late.mp4"), true));
+        using (var zip = ZipFile.OpenRead(lateResult.EvidencePackPath!)) Assert.Contains(zip.Entries, e => e.FullName == "scan-frame.jpg");
     }
 
     [Fact]

@@ -293,7 +293,9 @@ public sealed class ExportService
         // The snapshot is taken at the package start if a segment covers it, otherwise from the
         // start of the first segment.
         var seg = segments.FirstOrDefault(s => s.StartUtc <= at && s.EndUtc > at) ?? segments[0];
-        double offset = Math.Max(0, (at - seg.StartUtc).TotalSeconds);
+        // A segment's last frame starts one frame before its end; a seek past it finds no frame.
+        var fps = _config.FindStation(seg.StationId)?.FrameRate ?? 25;
+        double offset = Math.Max(0, Math.Min((at - seg.StartUtc).TotalSeconds, (seg.EndUtc - seg.StartUtc).TotalSeconds - 1.0 / fps));
         try
         {
             // Passing a total of 0 turns progress off. Failures are only logged, and the zip is
